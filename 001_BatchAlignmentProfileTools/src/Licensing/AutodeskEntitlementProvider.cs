@@ -10,5 +10,5 @@ public sealed class AutodeskEntitlementProvider : ILicenseProvider
     /// <summary>
     /// Asks the store entitlement check directly; any exception it throws reaches the caller.
     /// </summary>
-    public bool IsEntitled() => BatchAlignmentProfileTools.Core.EntitlementApi.HasEntitlement();
+    public bool IsEntitled() => BatchAlignmentProfileTools.Core.EntitlementApi.ValidateSession();
 }

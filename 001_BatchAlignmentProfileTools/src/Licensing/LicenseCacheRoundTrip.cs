@@ -31,12 +31,12 @@ namespace BatchAlignmentProfileTools.Licensing
             ObvaRiaLicenseProvider.RoundTripWrite(
                 path,
                 licenseKey: "CBSL-TEST-KEY0-0001",
-                machineId: "11111111-2222-3333-4444-555555555555",
+                instanceId: "11111111-2222-3333-4444-555555555555",
                 status: "active",
-                expiresAtUtc: "2099-01-02T03:04:05.0000000Z",
-                lastValidatedUtc: "2026-07-10T11:12:13.0000000Z",
-                activationUsage: 1,
-                activationLimit: 1,
+                expiresIso: "2099-01-02T03:04:05.0000000Z",
+                validatedIso: "2026-07-10T11:12:13.0000000Z",
+                usage: 1,
+                limit: 1,
                 isTrial: true);
         }
 

@@ -28,13 +28,13 @@ namespace BatchAlignmentProfileTools.Licensing
             switch (status)
             {
                 case LicenseStatus.Expired:
-                    return "CivilBatch Suite: subscription expired — run JALRIRIO_License to renew (https://vendor.example/en/plugins/civilbatch-suite).";
+                    return "CivilBatch Suite: subscription expired — run GR_CBSL_License to renew (https://vendor.example/en/plugins/civilbatch-suite).";
                 case LicenseStatus.NotActivated:
-                    return "CivilBatch Suite: not activated — run JALRIRIO_License to activate or start a free trial.";
+                    return "CivilBatch Suite: not activated — run GR_CBSL_License to activate or start a free trial.";
                 case LicenseStatus.OfflineGrace:
                     return "CivilBatch Suite: your license could not be re-validated online for 14 days — connect to the internet and try again.";
                 default:
-                    return "CivilBatch Suite: license validation failed — run JALRIRIO_License to re-enter your license key, or contact support at support@vendor.example.";
+                    return "CivilBatch Suite: license validation failed — run GR_CBSL_License to re-enter your license key, or contact support at support@vendor.example.";
             }
         }
 

@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.DatabaseServices;
 using BatchAlignmentProfileTools.Core;
 using BatchAlignmentProfileTools.Models;
-using BatchAlignmentProfileTools.Services.Civil;
 using Section = Autodesk.Civil.DatabaseServices.Section;
 
 namespace BatchAlignmentProfileTools.ViewModels
@@ -288,7 +287,7 @@ namespace BatchAlignmentProfileTools.ViewModels
 
             foreach (var config in StyleConfigurations)
             {
-                Polyline addedPline = CivilGeometryExtractor.GetPointsFromLinearObject(tr, align, startStation, endStation, TessellationValue, config.OffsetDistance);
+                Polyline addedPline = GeometryExtractionService.ExtractFromAlignment(tr, align, startStation, endStation, TessellationValue, config.OffsetDistance);
                 if (addedPline != null)
                 {
                     ApplyStyleAndAdd(tr, db, modelSpace, addedPline, config);
@@ -359,7 +358,7 @@ namespace BatchAlignmentProfileTools.ViewModels
                 // Extract each offset directly within the ProfileView
                 foreach (var config in StyleConfigurations)
                 {
-                    Polyline addedPline = CivilGeometryExtractor.GetPointsFromLinearObject(tr, prof, pv, startStation, endStation, TessellationValue, config.OffsetDistance);
+                    Polyline addedPline = GeometryExtractionService.ExtractFromProfile(tr, prof, pv, startStation, endStation, TessellationValue, config.OffsetDistance);
                     if (addedPline != null)
                     {
                         ApplyStyleAndAdd(tr, db, modelSpace, addedPline, config);
@@ -371,7 +370,7 @@ namespace BatchAlignmentProfileTools.ViewModels
             {
                 // Compute true perpendicular offsets using Curve.GetOffsetCurves
                 // Get a base pline at offset 0
-                Polyline basePline = CivilGeometryExtractor.GetPointsFromLinearObject(tr, prof, pv, startStation, endStation, TessellationValue, 0.0);
+                Polyline basePline = GeometryExtractionService.ExtractFromProfile(tr, prof, pv, startStation, endStation, TessellationValue, 0.0);
                 if (basePline == null) return 0;
 
                 foreach (var config in StyleConfigurations)
@@ -449,7 +448,7 @@ namespace BatchAlignmentProfileTools.ViewModels
             {
                 foreach (var config in StyleConfigurations)
                 {
-                    Polyline addedPline = CivilGeometryExtractor.GetPointsFromLinearObject(tr, section, sv, offsetLeft, offsetRight, TessellationValue, config.OffsetDistance);
+                    Polyline addedPline = GeometryExtractionService.ExtractFromSection(tr, section, sv, offsetLeft, offsetRight, TessellationValue, config.OffsetDistance);
                     if (addedPline != null)
                     {
                         ApplyStyleAndAdd(tr, db, modelSpace, addedPline, config);
@@ -461,7 +460,7 @@ namespace BatchAlignmentProfileTools.ViewModels
             {
                 // The base line here plays the same role as in the profile path: it is a template
                 // that is never appended and is disposed after the loop.
-                Polyline basePline = CivilGeometryExtractor.GetPointsFromLinearObject(tr, section, sv, offsetLeft, offsetRight, TessellationValue, 0.0);
+                Polyline basePline = GeometryExtractionService.ExtractFromSection(tr, section, sv, offsetLeft, offsetRight, TessellationValue, 0.0);
                 if (basePline == null) return 0;
 
                 foreach (var config in StyleConfigurations)

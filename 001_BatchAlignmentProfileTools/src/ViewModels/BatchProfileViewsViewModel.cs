@@ -439,7 +439,7 @@ namespace BatchAlignmentProfileTools.ViewModels
                                         // The old profile is erased in this same transaction
                                         // before the new one is created, so the new one can take
                                         // its name.
-                                        try { ((tr.GetObject(existingProfileId, OpenMode.ForWrite) as Autodesk.Civil.DatabaseServices.Profile)?.Erase()); }
+                                        try { (tr.GetObject(existingProfileId, OpenMode.ForWrite) as Autodesk.Civil.DatabaseServices.Profile)?.Erase(); }
                                         catch (Exception) { totalProfilesFailed++; continue; }
                                     }
 

@@ -19,8 +19,8 @@ namespace BatchAlignmentProfileTools.Views
             // The view model gets hide and show callbacks so it can hide the window, for instance
             // while picking in the drawing, and bring it back after.
             var viewModel = new BatchAddSurfaceProfilesViewModel(
-                hideAction: () => Hide(),
-                showAction: () => { Show(); Activate(); }
+                hideWindow: () => Hide(),
+                showWindow: () => { Show(); Activate(); }
             );
             this.DataContext = viewModel;
         }

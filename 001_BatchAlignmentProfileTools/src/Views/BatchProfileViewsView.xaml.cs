@@ -16,8 +16,8 @@ namespace BatchAlignmentProfileTools.Views
         {
             InitializeComponent();
             this.DataContext = new BatchProfileViewsViewModel(
-                showCallback: () => this.Hide(),
-                closeCallback: () => { this.Show(); this.Activate(); }
+                hideWindow: () => this.Hide(),
+                showWindow: () => { this.Show(); this.Activate(); }
             );
         }
 

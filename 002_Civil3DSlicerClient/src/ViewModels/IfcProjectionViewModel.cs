@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
+using BatchAlignmentProfileTools.Core;
 using Civil3DSlicer.Client.Models;
 using Civil3DSlicer.Client.Services;
 using Civil3DSlicer.Client.State;
@@ -274,8 +275,9 @@ namespace Civil3DSlicer.Client.ViewModels
                 if (confirm != MessageBoxResult.Yes)
                     return;
 
-                // Null filters erase projections for every IFC and every view.
-                int erased = _draftingService.EraseIfcSections(null, null);
+                // Null filters erase projections for every IFC and every view, of both kinds.
+                int erased = _draftingService.EraseIfcSections(null, null)
+                             + _draftingService.EraseIfcProfiles(null, null);
 
                 // Ticks are cleared only after a confirmed erase. If the erase throws, the rows
                 // keep their ticks.

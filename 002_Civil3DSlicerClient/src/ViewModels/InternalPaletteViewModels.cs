@@ -1,4 +1,5 @@
 using Autodesk.AutoCAD.ApplicationServices;
+using BatchAlignmentProfileTools.Core;
 using Civil3DSlicer.Client.Models;
 using Civil3DSlicer.Client.Services;
 using Civil3DSlicer.Client.State;

@@ -12,9 +12,9 @@ using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
-namespace BatchAlignmentProfileTools.Commands
+namespace BatchAlignmentProfileTools.Services
 {
-    public class SampleLinesMoverCommand
+    public class SampleForwardService
     {
         /// <summary>
         /// Static, so the last distance entered or measured stays as the prompt default for later
@@ -23,7 +23,7 @@ namespace BatchAlignmentProfileTools.Commands
         private static double _defaultMeasureDistance = 100.0;
 
         [CommandMethod("MOVESAMPLELINES")]
-        public static void MoveSampleLines()
+        public static void MoveSampleLinesForward()
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
