@@ -88,9 +88,12 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         /// <summary>The stand-in host has no main window.</summary>
         public static Autodesk.AutoCAD.Windows.Window MainWindow => null;
 
+        // The stand-in host never goes idle between commands or changes a system variable.
+#pragma warning disable CS0067
         public static event EventHandler Idle;
 
         public static event EventHandler<SystemVariableChangedEventArgs> SystemVariableChanged;
+#pragma warning restore CS0067
 
         public static object GetSystemVariable(string name) =>
             _systemVariables.TryGetValue(name, out object value) ? value : null;

@@ -39,8 +39,6 @@ namespace Autodesk.Civil
 
     public enum FeatureLinePointType
     {
-        PIPoint,
-        ElevationPoint,
         AllPoints
     }
 }
@@ -274,24 +272,18 @@ namespace Autodesk.Civil.DatabaseServices
 
     public enum ProfileType
     {
-        EG,
-        FG,
-        CurbReturnProfile,
-        OffsetProfile
+        EG
     }
 
     public enum DimensionAnchorOptionType
     {
-        GraphTop,
-        GraphBottom,
-        GraphMiddle
+        GraphTop
     }
 
     public enum AlignmentPointType
     {
         AlignmentBeginning,
-        AlignmentEnd,
-        TangentTangentIntersect
+        AlignmentEnd
     }
 
     public class Site : DBObject
@@ -386,7 +378,6 @@ namespace Autodesk.Civil.DatabaseServices
         public double StartingStation { get; set; }
         public double EndingStation => StartingStation + Length;
         public double Length => Segments().Sum(s => s.Length);
-        public ObjectId SiteId { get; set; }
         public AlignmentEntityCollection Entities => new AlignmentEntityCollection(this);
 
         /// <summary>Creates an alignment along the vertices of a polyline, in model space.</summary>
@@ -402,7 +393,6 @@ namespace Autodesk.Civil.DatabaseServices
                 points.Add(points[0]);
             ObjectId id = Create(db, alignmentName, points, 0.0);
             var alignment = (Alignment)db.Find(id);
-            alignment.SiteId = siteId;
             alignment.StyleId = styleId;
             alignment.Layer = layerId.IsNull ? "0" : ((SymbolTableRecord)db.Find(layerId)).Name;
             if (!labelSetId.IsNull)
@@ -470,7 +460,7 @@ namespace Autodesk.Civil.DatabaseServices
         {
             var labelSet = (AlignmentLabelSetStyle)Database.Find(labelSetId);
             for (int i = 0; i < labelSet.Count; i++)
-                Database.Add(new AlignmentLabelGroup { AlignmentId = ObjectId, LabelStyleId = labelSet[i].LabelStyleId });
+                Database.Add(new AlignmentLabelGroup { AlignmentId = ObjectId });
         }
 
         internal List<AlignmentEntity> BuildEntities()
@@ -562,7 +552,6 @@ namespace Autodesk.Civil.DatabaseServices
     public class AlignmentLabelGroup : AecEntity
     {
         public ObjectId AlignmentId { get; set; }
-        public ObjectId LabelStyleId { get; set; }
     }
 
     public class FeatureLine : AecEntity
@@ -882,7 +871,6 @@ namespace Autodesk.Civil.DatabaseServices
     {
         public ObjectId ProfileId { get; private set; }
         public ObjectId ProfileViewId { get; private set; }
-        public ObjectId LabelStyleId { get; private set; }
         public DimensionAnchorOptionType DefaultDimensionAnchorOption { get; set; }
         public double DefaultDimensionAnchorValue { get; set; }
 
@@ -896,7 +884,6 @@ namespace Autodesk.Civil.DatabaseServices
         {
             group.ProfileViewId = profileViewId;
             group.ProfileId = profileId;
-            group.LabelStyleId = styleId;
             return profileViewId.Database.Add(group);
         }
     }

@@ -14,14 +14,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum OpenMode
     {
         ForRead,
-        ForWrite,
-        ForNotify
+        ForWrite
     }
 
     public enum DxfCode
     {
         Start = 0,
-        Operator = -4,
         ExtendedDataRegAppName = 1001,
         ExtendedDataAsciiString = 1000
     }
@@ -29,9 +27,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum LineWeight
     {
         ByLayer = -1,
-        ByBlock = -2,
-        ByLineWeightDefault = -3,
-        LineWeight000 = 0,
         LineWeight030 = 30
     }
 
@@ -137,12 +132,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal ObjectId ModelSpaceId => CurrentSpaceId;
 
         internal BlockTableRecord ModelSpace => (BlockTableRecord)Find(CurrentSpaceId);
-    }
-
-    public static class HostApplicationServices
-    {
-        /// <summary>The database that creation members without a database argument write to.</summary>
-        public static Database WorkingDatabase { get; set; }
     }
 
     public static class SymbolUtilityServices
@@ -314,8 +303,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point2d GetPoint2dAt(int index) => _points[index];
 
-        public double GetBulgeAt(int index) => _bulges[index];
-
         public void SetBulgeAt(int index, double bulge) => _bulges[index] = bulge;
 
         public override object Clone()
@@ -378,7 +365,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public object Value { get; }
     }
 
-    public class ResultBuffer : IEnumerable<TypedValue>, IDisposable
+    public class ResultBuffer : IDisposable
     {
         private readonly List<TypedValue> _values;
 
@@ -388,10 +375,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public TypedValue[] AsArray() => _values.ToArray();
-
-        public IEnumerator<TypedValue> GetEnumerator() => _values.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         public void Dispose()
         {

@@ -18,8 +18,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public enum PromptStatus
     {
         None = 5000,
-        Modeless = 5027,
-        Other = 5028,
         OK = 5100,
         Keyword = -5005,
         Cancel = -5002,
@@ -40,7 +38,7 @@ namespace Autodesk.AutoCAD.EditorInput
         Cancel
     }
 
-    public class KeywordCollection : IEnumerable<string>
+    public class KeywordCollection
     {
         private readonly List<string> _keywords = new List<string>();
 
@@ -52,10 +50,6 @@ namespace Autodesk.AutoCAD.EditorInput
         internal string Match(string text) =>
             _keywords.FirstOrDefault(k => string.Equals(k, text, StringComparison.OrdinalIgnoreCase))
             ?? _keywords.FirstOrDefault(k => text.Length > 0 && k.StartsWith(text, StringComparison.OrdinalIgnoreCase));
-
-        public IEnumerator<string> GetEnumerator() => _keywords.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public abstract class PromptOptions
@@ -304,8 +298,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public TextWriter Output { get; set; } = Console.Out;
 
         public void WriteMessage(string message) => Output.Write(message);
-
-        public void WriteMessage(string message, params object[] parameter) => Output.Write(message, parameter);
 
         public PromptDoubleResult GetDouble(PromptDoubleOptions options)
         {

@@ -11,7 +11,6 @@ namespace Autodesk.Windows
 {
     public enum RibbonItemSize
     {
-        Standard,
         Large
     }
 
@@ -23,7 +22,10 @@ namespace Autodesk.Windows
     {
         public static RibbonControl Ribbon { get; set; }
 
+        // The stand-in host has no ribbon whose items could initialize.
+#pragma warning disable CS0067
         public static event EventHandler<RibbonItemEventArgs> ItemInitialized;
+#pragma warning restore CS0067
     }
 
     public class RibbonControl

@@ -46,8 +46,6 @@ namespace Autodesk.AutoCAD.Runtime
 
         internal Type Type { get; }
 
-        public string Name => Type.Name;
-
         public bool IsDerivedFrom(RXClass other) => other.Type.IsAssignableFrom(Type);
     }
 
@@ -94,18 +92,12 @@ namespace Autodesk.AutoCAD.Internal
 
 namespace Autodesk.AutoCAD.Colors
 {
+    /// <summary>A true colour; jig graphics are not shown by the stand-in host, so it is only carried.</summary>
     public struct EntityColor
     {
         public EntityColor(byte red, byte green, byte blue)
         {
-            Red = red;
-            Green = green;
-            Blue = blue;
         }
-
-        public byte Red { get; }
-        public byte Green { get; }
-        public byte Blue { get; }
     }
 }
 
@@ -154,10 +146,8 @@ namespace Autodesk.AutoCAD.Windows
 
         public PaletteSet(string name)
         {
-            Name = name;
         }
 
-        public string Name { get; }
         public bool Visible { get; set; }
 
         public void AddVisual(string name, System.Windows.Media.Visual control) => _visuals[name] = control;

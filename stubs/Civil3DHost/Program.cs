@@ -31,7 +31,6 @@ namespace Civil3DHost
             }
 
             var db = new Database();
-            HostApplicationServices.WorkingDatabase = db;
             var doc = new Document(db);
             // Piped answers are echoed after their prompts, so the transcript reads like a typed session.
             TextReader input = Console.IsInputRedirected ? new EchoingReader(Console.In, Console.Out) : Console.In;

@@ -90,7 +90,7 @@ namespace GeometryEngine
                         await writer.FlushAsync();
                     }
 
-                    // On Windows closing the server end too early could drop the unread reply.
+                    // On Windows, closing the server end before the client has read would drop the reply.
                     if (OperatingSystem.IsWindows())
                         pipe.WaitForPipeDrain();
                 }
@@ -103,22 +103,12 @@ namespace GeometryEngine
 
         private static string Handle(string requestLine)
         {
-            RequestEnvelope request;
-            try
-            {
-                request = JsonSerializer.Deserialize<RequestEnvelope>(requestLine, ReadOptions);
-            }
-            catch (JsonException ex)
-            {
-                return JsonSerializer.Serialize(new ErrorReply { ErrorMessage = "The request is not valid JSON: " + ex.Message });
-            }
-
-            string command = request?.Command;
-            if (string.Equals(command, "ScanClasses", StringComparison.OrdinalIgnoreCase))
+            RequestEnvelope request = JsonSerializer.Deserialize<RequestEnvelope>(requestLine, ReadOptions);
+            if (request.Command == "ScanClasses")
                 return JsonSerializer.Serialize(ScanClasses(request.IfcFilePath));
-            if (string.Equals(command, "Slice", StringComparison.OrdinalIgnoreCase))
+            if (request.Command == "Slice")
                 return JsonSerializer.Serialize(Slice(request.Slice));
-            return JsonSerializer.Serialize(new ErrorReply { ErrorMessage = $"Unknown command '{command}'." });
+            return JsonSerializer.Serialize(new ScanClassesReply { ErrorMessage = $"Unknown command '{request.Command}'." });
         }
 
         private static ScanClassesReply ScanClasses(string path)
@@ -136,9 +126,6 @@ namespace GeometryEngine
 
         private static SliceResponseDto Slice(SliceRequestDto request)
         {
-            if (request == null || request.IfcFilePaths == null || request.IfcFilePaths.Count == 0)
-                return new SliceResponseDto { Success = false, ErrorMessage = "The slice request names no IFC file." };
-
             var boxes = new List<ElementBox>();
             try
             {
@@ -151,7 +138,7 @@ namespace GeometryEngine
             }
 
             var results = new List<StationSliceResult>();
-            foreach (ExtractionSegmentDto segment in request.Segments ?? new List<ExtractionSegmentDto>())
+            foreach (ExtractionSegmentDto segment in request.Segments)
             {
                 var result = new StationSliceResult { SegmentId = segment.SegmentId, Station = segment.Station, Success = true };
                 foreach (ElementBox box in boxes)
@@ -231,13 +218,6 @@ namespace GeometryEngine
             public bool Success { get; set; }
             public string ErrorMessage { get; set; }
             public Dictionary<string, int> Classes { get; set; }
-        }
-
-        /// <summary>The answer to a request that could not be understood.</summary>
-        private sealed class ErrorReply
-        {
-            public bool Success { get; set; }
-            public string ErrorMessage { get; set; }
         }
     }
 }

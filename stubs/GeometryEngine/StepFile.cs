@@ -28,7 +28,6 @@ namespace GeometryEngine
     /// <summary>The world-axis box of one element.</summary>
     internal sealed class ElementBox
     {
-        public string IfcClass { get; set; }
         public double MinX { get; set; }
         public double MinY { get; set; }
         public double MinZ { get; set; }
@@ -64,11 +63,6 @@ namespace GeometryEngine
         /// <summary>Reads the file. Throws IOException or InvalidDataException with a plain reason.</summary>
         public static StepFile Load(string path)
         {
-            if (string.IsNullOrWhiteSpace(path))
-                throw new FileNotFoundException("No IFC file path was given.");
-            if (!File.Exists(path))
-                throw new FileNotFoundException($"IFC file not found: '{path}'.", path);
-
             string text = File.ReadAllText(path);
             if (!text.TrimStart('\uFEFF', ' ', '\t', '\r', '\n').StartsWith("ISO-10303-21", StringComparison.Ordinal))
                 throw new InvalidDataException($"'{path}' is not an IFC STEP file (no ISO-10303-21 header).");
@@ -95,11 +89,11 @@ namespace GeometryEngine
 
         /// <summary>
         /// The boxes of the elements whose class is allowed (case-insensitive; all when the list
-        /// is null or empty). Elements with no reachable point are left out.
+        /// is empty). Elements with no reachable point are left out.
         /// </summary>
         public List<ElementBox> GetElementBoxes(IEnumerable<string> allowedClasses)
         {
-            var allowed = new HashSet<string>(allowedClasses ?? new string[0], StringComparer.OrdinalIgnoreCase);
+            var allowed = new HashSet<string>(allowedClasses, StringComparer.OrdinalIgnoreCase);
             var boxes = new List<ElementBox>();
             foreach (StepInstance instance in _instances)
             {
@@ -108,7 +102,7 @@ namespace GeometryEngine
                 List<StepInstance> shapes = FindShapes(instance);
                 if (shapes.Count == 0)
                     continue;
-                ElementBox box = BoxOf(instance.Type, shapes);
+                ElementBox box = BoxOf(shapes);
                 if (box != null)
                     boxes.Add(box);
             }
@@ -129,7 +123,7 @@ namespace GeometryEngine
 
         // Follows # references from the shapes (not into placements or contexts) and takes the
         // box of every IFCCARTESIANPOINT met; 2D points get z = 0.
-        private ElementBox BoxOf(string ifcClass, List<StepInstance> shapes)
+        private ElementBox BoxOf(List<StepInstance> shapes)
         {
             ElementBox box = null;
             var seen = new HashSet<int>();
@@ -144,7 +138,7 @@ namespace GeometryEngine
                 {
                     double[] p = ReadCoordinates(current);
                     if (box == null)
-                        box = new ElementBox { IfcClass = ifcClass, MinX = p[0], MinY = p[1], MinZ = p[2], MaxX = p[0], MaxY = p[1], MaxZ = p[2] };
+                        box = new ElementBox { MinX = p[0], MinY = p[1], MinZ = p[2], MaxX = p[0], MaxY = p[1], MaxZ = p[2] };
                     box.MinX = Math.Min(box.MinX, p[0]);
                     box.MinY = Math.Min(box.MinY, p[1]);
                     box.MinZ = Math.Min(box.MinZ, p[2]);

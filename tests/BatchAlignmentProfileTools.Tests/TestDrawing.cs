@@ -40,7 +40,6 @@ namespace BatchAlignmentProfileTools.Tests
 
         public TestDrawing()
         {
-            HostApplicationServices.WorkingDatabase = Db;
             Doc = new Document(Db);
             Doc.Editor.Output = _output;
             Application.DocumentManager.MdiActiveDocument = Doc;

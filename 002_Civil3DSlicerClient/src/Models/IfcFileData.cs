@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
 using System.Runtime.CompilerServices;
 
 namespace Civil3DSlicer.Client.Models
@@ -12,7 +11,6 @@ namespace Civil3DSlicer.Client.Models
     public class IfcFileData : INotifyPropertyChanged
     {
         private bool _isSelected;
-        private ISet<string> _selectedClasses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public string FileName { get; set; }
 
@@ -31,38 +29,19 @@ namespace Civil3DSlicer.Client.Models
 
         /// <summary>
         /// The IFC classes to project, compared without regard to case. Empty means all classes.
-        /// The setter copies the values into a new case-insensitive set, so a deserialized list
-        /// keeps that behaviour.
         /// </summary>
-        public ISet<string> SelectedClasses
-        {
-            get => _selectedClasses;
-            set
-            {
-                _selectedClasses = ToClassSet(value);
-                OnPropertyChanged();
-                OnPropertyChanged(nameof(ClassFilterSummary));
-            }
-        }
+        public ISet<string> SelectedClasses { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// The number of classes the last filter was chosen from.
         /// </summary>
-        public int TotalClassCount { get; set; }
+        public int TotalClassCount { get; private set; }
 
         /// <summary>
         /// "All classes" when no filter is set, otherwise e.g. "2 of 5 classes".
         /// </summary>
-        public string ClassFilterSummary
-        {
-            get
-            {
-                int count = _selectedClasses.Count;
-                if (count == 0) return "All classes";
-                if (TotalClassCount > 0) return $"{count} of {TotalClassCount} classes";
-                return count == 1 ? "1 class" : $"{count} classes";
-            }
-        }
+        public string ClassFilterSummary =>
+            SelectedClasses.Count == 0 ? "All classes" : $"{SelectedClasses.Count} of {TotalClassCount} classes";
 
         public string TargetLayer { get; set; } = "IFC_PROJECTION";
 
@@ -87,20 +66,10 @@ namespace Civil3DSlicer.Client.Models
         /// </summary>
         public void ApplyClassFilter(IEnumerable<string> selected, int total)
         {
-            _selectedClasses = ToClassSet(selected);
+            SelectedClasses = new HashSet<string>(selected, StringComparer.OrdinalIgnoreCase);
             TotalClassCount = total;
             OnPropertyChanged(nameof(SelectedClasses));
             OnPropertyChanged(nameof(ClassFilterSummary));
-        }
-
-        // Blank names are dropped so they cannot turn "all classes" into a filter that matches
-        // nothing.
-        private static ISet<string> ToClassSet(IEnumerable<string> classes)
-        {
-            var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            if (classes != null)
-                set.UnionWith(classes.Where(c => !string.IsNullOrWhiteSpace(c)));
-            return set;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

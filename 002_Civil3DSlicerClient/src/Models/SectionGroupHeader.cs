@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -61,8 +60,6 @@ namespace Civil3DSlicer.Client.Models
         /// </summary>
         public void Add(SectionViewRow row)
         {
-            if (row == null) throw new ArgumentNullException(nameof(row));
-
             row.Group = this;
             _rows.Add(row);
             row.PropertyChanged += OnRowPropertyChanged;
@@ -82,16 +79,11 @@ namespace Civil3DSlicer.Client.Models
         /// <summary>
         /// The header text, e.g. "Group 1 (Alignment - (1))".
         /// </summary>
-        public override string ToString()
-        {
-            string name = Name ?? string.Empty;
-            return string.IsNullOrEmpty(AlignmentName) ? name : $"{name} ({AlignmentName})";
-        }
+        public override string ToString() => $"{Name} ({AlignmentName})";
 
         private void OnRowPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // A null or empty name means "all properties changed".
-            if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == nameof(SectionViewRow.IsChecked))
+            if (e.PropertyName == nameof(SectionViewRow.IsChecked))
                 OnPropertyChanged(nameof(IsChecked));
         }
 

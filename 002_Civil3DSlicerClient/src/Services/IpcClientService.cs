@@ -21,8 +21,8 @@ namespace Civil3DSlicer.Client.Services
     ///   Class scan reply:   {"Success":true,"ErrorMessage":null,"Classes":{"IFCWALL":2,"IFCSLAB":1}}
     ///   Slice request:      {"Command":"Slice","Slice":{ ...a SliceRequestDto... }}
     ///   Slice reply:        a SliceResponseDto
-    /// Any failure the engine can report (unknown command, missing or unreadable file) comes
-    /// back as a reply with Success false and the reason in ErrorMessage.
+    /// A failure the engine can report (unknown command, missing or unreadable file) comes back
+    /// as a reply with Success false and the reason in ErrorMessage.
     /// </summary>
     public class IpcClientService
     {
@@ -48,8 +48,6 @@ namespace Civil3DSlicer.Client.Services
 
         internal IpcClientService(string pipeName)
         {
-            if (string.IsNullOrWhiteSpace(pipeName))
-                throw new ArgumentException("A pipe name is required.", nameof(pipeName));
             _pipeName = pipeName;
         }
 
@@ -62,28 +60,21 @@ namespace Civil3DSlicer.Client.Services
         {
             var envelope = new RequestEnvelope { Command = "ScanClasses", IfcFilePath = ifcFilePath };
             var reply = await ExchangeAsync<ScanClassesReply>(envelope).ConfigureAwait(false);
-
             if (!reply.Success)
-                throw new InvalidOperationException(reply.ErrorMessage ?? "The geometry engine could not scan the IFC file.");
-            return reply.Classes ?? new Dictionary<string, int>();
+                throw new InvalidOperationException(reply.ErrorMessage);
+            return reply.Classes;
         }
 
         /// <summary>
         /// Sends a slice request. The reply is returned as it is; the caller checks Success.
         /// Throws InvalidOperationException when the engine cannot be reached.
         /// </summary>
-        public Task<SliceResponseDto> SendRequestAsync(SliceRequestDto request)
-        {
-            if (request == null) throw new ArgumentNullException(nameof(request));
-            var envelope = new RequestEnvelope { Command = "Slice", Slice = request };
-            return ExchangeAsync<SliceResponseDto>(envelope);
-        }
+        public Task<SliceResponseDto> SendRequestAsync(SliceRequestDto request) =>
+            ExchangeAsync<SliceResponseDto>(new RequestEnvelope { Command = "Slice", Slice = request });
 
         // One connection: connect, write one JSON line, read one JSON line, close.
-        private async Task<TReply> ExchangeAsync<TReply>(RequestEnvelope envelope) where TReply : class
+        private async Task<TReply> ExchangeAsync<TReply>(RequestEnvelope envelope)
         {
-            string requestLine = JsonSerializer.Serialize(envelope);
-
             using (var pipe = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous))
             {
                 try
@@ -97,46 +88,15 @@ namespace Civil3DSlicer.Client.Services
                         "Start the geometry engine and try again.", ex);
                 }
 
-                string replyLine;
-                try
+                using (var writer = new StreamWriter(pipe, Utf8NoBom, 4096, leaveOpen: true) { NewLine = "\n" })
                 {
-                    using (var writer = new StreamWriter(pipe, Utf8NoBom, 4096, leaveOpen: true))
-                    {
-                        writer.NewLine = "\n";
-                        await writer.WriteLineAsync(requestLine).ConfigureAwait(false);
-                        await writer.FlushAsync().ConfigureAwait(false);
-                    }
-
-                    using (var reader = new StreamReader(pipe, Utf8NoBom, false, 4096, leaveOpen: true))
-                    {
-                        replyLine = await reader.ReadLineAsync().ConfigureAwait(false);
-                    }
+                    await writer.WriteLineAsync(JsonSerializer.Serialize(envelope)).ConfigureAwait(false);
                 }
-                catch (IOException ex)
+                using (var reader = new StreamReader(pipe, Utf8NoBom))
                 {
-                    throw new InvalidOperationException(
-                        $"The connection to the geometry engine on pipe '{_pipeName}' was lost: {ex.Message}", ex);
+                    string replyLine = await reader.ReadLineAsync().ConfigureAwait(false);
+                    return JsonSerializer.Deserialize<TReply>(replyLine, ReadOptions);
                 }
-
-                if (string.IsNullOrWhiteSpace(replyLine))
-                    throw new InvalidOperationException(
-                        $"The geometry engine on pipe '{_pipeName}' closed the connection without answering.");
-
-                TReply reply;
-                try
-                {
-                    reply = JsonSerializer.Deserialize<TReply>(replyLine, ReadOptions);
-                }
-                catch (JsonException ex)
-                {
-                    throw new InvalidOperationException(
-                        $"The geometry engine on pipe '{_pipeName}' sent a reply that is not valid JSON: {ex.Message}", ex);
-                }
-
-                if (reply == null)
-                    throw new InvalidOperationException(
-                        $"The geometry engine on pipe '{_pipeName}' sent an empty reply.");
-                return reply;
             }
         }
 

@@ -19,16 +19,12 @@ namespace Civil3DSlicer.Client.State
         private static readonly Lazy<SlicerSession> _instance =
             new Lazy<SlicerSession>(() => new SlicerSession(GetDefaultSettingsPath()));
 
-        private static readonly JsonSerializerOptions _jsonOptions = new JsonSerializerOptions
-        {
-            WriteIndented = true,
-            PropertyNameCaseInsensitive = true
-        };
+        private static readonly JsonSerializerOptions _jsonOptions = new JsonSerializerOptions { WriteIndented = true };
 
         private readonly string _settingsPath;
-        private DraftingMode _draftingMode = DraftingMode.CrossSections;
-        private double _tessellationStep = 1.0;
-        private OverlapCleanupLevel _overlapCleanupLevel = OverlapCleanupLevel.None;
+        private DraftingMode _draftingMode;
+        private double _tessellationStep;
+        private OverlapCleanupLevel _overlapCleanupLevel;
 
         /// <summary>
         /// The shared session, loaded from the user's settings file on first use.
@@ -89,29 +85,22 @@ namespace Civil3DSlicer.Client.State
         {
             var settings = new SettingsFile
             {
-                DraftingMode = DraftingMode.ToString(),
+                DraftingMode = DraftingMode,
                 TessellationStep = TessellationStep,
-                OverlapCleanupLevel = OverlapCleanupLevel.ToString(),
-                IfcFiles = IfcFiles
-                    .Where(f => f != null)
-                    .Select(f => new IfcFileEntry
-                    {
-                        FilePath = f.FilePath,
-                        FileName = f.FileName,
-                        IsSelected = f.IsSelected,
-                        SelectedClasses = f.SelectedClasses.ToList(),
-                        TotalClassCount = f.TotalClassCount,
-                        TargetLayer = f.TargetLayer,
-                        SectionColor = f.SectionColor,
-                        LineWeight = f.LineWeight
-                    })
-                    .ToList()
+                OverlapCleanupLevel = OverlapCleanupLevel,
+                IfcFiles = IfcFiles.Select(f => new IfcFileEntry
+                {
+                    FilePath = f.FilePath,
+                    FileName = f.FileName,
+                    IsSelected = f.IsSelected,
+                    SelectedClasses = f.SelectedClasses.ToList(),
+                    TotalClassCount = f.TotalClassCount,
+                    TargetLayer = f.TargetLayer,
+                    SectionColor = f.SectionColor,
+                    LineWeight = f.LineWeight
+                }).ToList()
             };
-
-            string folder = Path.GetDirectoryName(_settingsPath);
-            if (!string.IsNullOrEmpty(folder))
-                Directory.CreateDirectory(folder);
-
+            Directory.CreateDirectory(Path.GetDirectoryName(_settingsPath));
             File.WriteAllText(_settingsPath, JsonSerializer.Serialize(settings, _jsonOptions));
         }
 
@@ -125,56 +114,45 @@ namespace Civil3DSlicer.Client.State
 
         private void Load()
         {
-            SettingsFile settings;
             try
             {
-                if (!File.Exists(_settingsPath)) return;
-                settings = JsonSerializer.Deserialize<SettingsFile>(File.ReadAllText(_settingsPath), _jsonOptions);
-            }
-            catch
-            {
-                // A corrupt or unreadable file is treated like a missing one.
-                return;
-            }
-            if (settings == null) return;
-
-            // Values that are missing or not valid keep their defaults.
-            if (Enum.TryParse(settings.DraftingMode, true, out DraftingMode mode)
-                && Enum.IsDefined(typeof(DraftingMode), mode))
-                _draftingMode = mode;
-            if (settings.TessellationStep is double step && step > 0.0 && !double.IsInfinity(step))
-                _tessellationStep = step;
-            if (Enum.TryParse(settings.OverlapCleanupLevel, true, out OverlapCleanupLevel level)
-                && Enum.IsDefined(typeof(OverlapCleanupLevel), level))
-                _overlapCleanupLevel = level;
-
-            if (settings.IfcFiles == null) return;
-            foreach (var entry in settings.IfcFiles)
-            {
-                if (entry == null || string.IsNullOrWhiteSpace(entry.FilePath)) continue;
-
-                var file = new IfcFileData
+                SettingsFile settings = JsonSerializer.Deserialize<SettingsFile>(File.ReadAllText(_settingsPath));
+                _draftingMode = settings.DraftingMode;
+                _tessellationStep = settings.TessellationStep;
+                _overlapCleanupLevel = settings.OverlapCleanupLevel;
+                foreach (var entry in settings.IfcFiles)
                 {
-                    FilePath = entry.FilePath,
-                    FileName = string.IsNullOrEmpty(entry.FileName) ? Path.GetFileName(entry.FilePath) : entry.FileName,
-                    IsSelected = entry.IsSelected
-                };
-                file.ApplyClassFilter(entry.SelectedClasses, entry.TotalClassCount);
-                if (!string.IsNullOrWhiteSpace(entry.TargetLayer)) file.TargetLayer = entry.TargetLayer;
-                if (entry.SectionColor is int color) file.SectionColor = color;
-                if (entry.LineWeight is int weight) file.LineWeight = weight;
-                IfcFiles.Add(file);
+                    var file = new IfcFileData
+                    {
+                        FilePath = entry.FilePath,
+                        FileName = entry.FileName,
+                        IsSelected = entry.IsSelected,
+                        TargetLayer = entry.TargetLayer,
+                        SectionColor = entry.SectionColor,
+                        LineWeight = entry.LineWeight
+                    };
+                    file.ApplyClassFilter(entry.SelectedClasses, entry.TotalClassCount);
+                    IfcFiles.Add(file);
+                }
+            }
+            catch (Exception)
+            {
+                // A missing, corrupt or unreadable file leaves the defaults.
+                _draftingMode = DraftingMode.CrossSections;
+                _tessellationStep = 1.0;
+                _overlapCleanupLevel = OverlapCleanupLevel.None;
+                IfcFiles.Clear();
             }
         }
 
         /// <summary>
-        /// The shape of the settings file. Enums are stored by name.
+        /// The shape of the settings file.
         /// </summary>
         private sealed class SettingsFile
         {
-            public string DraftingMode { get; set; }
-            public double? TessellationStep { get; set; }
-            public string OverlapCleanupLevel { get; set; }
+            public DraftingMode DraftingMode { get; set; }
+            public double TessellationStep { get; set; }
+            public OverlapCleanupLevel OverlapCleanupLevel { get; set; }
             public List<IfcFileEntry> IfcFiles { get; set; }
         }
 
@@ -186,8 +164,8 @@ namespace Civil3DSlicer.Client.State
             public List<string> SelectedClasses { get; set; }
             public int TotalClassCount { get; set; }
             public string TargetLayer { get; set; }
-            public int? SectionColor { get; set; }
-            public int? LineWeight { get; set; }
+            public int SectionColor { get; set; }
+            public int LineWeight { get; set; }
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
