@@ -25,10 +25,10 @@ namespace BatchAlignmentProfileTools.Tests
 
         private static string TempCachePath() => Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "license.dat");
 
-        private static string WriteCache(DateTime validated)
+        private static string WriteCache(DateTime validated, string status = "active")
         {
             string path = TempCachePath();
-            ObvaRiaLicenseProvider.RoundTripWrite(path, "CBSL-TEST-KEY0-0001", "instance-1", "active",
+            ObvaRiaLicenseProvider.RoundTripWrite(path, "CBSL-TEST-KEY0-0001", "instance-1", status,
                 "2099-01-01T00:00:00.0000000Z", validated.ToString("o"), 1, 1, false);
             return path;
         }
@@ -105,6 +105,18 @@ namespace BatchAlignmentProfileTools.Tests
             var ahead = new ObvaRiaLicenseProvider(down.BaseUrl, WriteCache(Validated), () => Validated.AddHours(-7));
             Assert.False(ahead.IsEntitled());
             Assert.Single(down.Requests);
+        }
+
+        [Fact]
+        public void Gate_DeniesAnExpiredSubscriptionWithTheRenewLine()
+        {
+            var d = new TestDrawing();
+            using var refusing = new LoopbackServer(Refuse);
+            var key = new ObvaRiaLicenseProvider(refusing.BaseUrl, WriteCache(Validated, "expired"), () => Validated.AddHours(1));
+            LicenseServices.Initialize(new DirectChannelLicenseProvider(new AutodeskEntitlementProvider(), key), key);
+
+            Assert.False(LicenseGuard.EnsureEntitled());
+            Assert.Contains("CivilBatch Suite: subscription expired — run GR_CBSL_License to renew", d.Output);
         }
 
         private sealed class ThrowingProvider : ILicenseProvider

@@ -116,5 +116,27 @@ namespace BatchAlignmentProfileTools.Tests
             var defaults = new SlicerSession(path);
             Assert.Equal((DraftingMode.CrossSections, 0), (defaults.DraftingMode, defaults.IfcFiles.Count));
         }
+
+        [Fact]
+        public void GroupHeader_FollowsItsRowsTicks_AndToggleAllTicksAllUnlessAllAreTicked()
+        {
+            var header = new SectionGroupHeader("SLG", "Main Road", "108");
+            var a = new SectionViewRow("SLG", "Main Road", "108", "SL-1", 10, "SV-1", "10A");
+            var b = new SectionViewRow("SLG", "Main Road", "108", "SL-2", 20, "SV-2", "10C");
+            header.Add(a);
+            header.Add(b);
+            int notified = 0;
+            header.PropertyChanged += (s, e) => notified += e.PropertyName == nameof(SectionGroupHeader.IsChecked) ? 1 : 0;
+
+            a.IsChecked = true;
+            Assert.Null(header.IsChecked);
+            header.ToggleAll();
+            Assert.True(header.IsChecked);
+            header.ToggleAll();
+            Assert.False(header.IsChecked);
+            Assert.Equal(4, notified);
+            Assert.Same(header, b.Group);
+            Assert.Equal("SLG (Main Road)", header.ToString());
+        }
     }
 }
