@@ -260,14 +260,7 @@ namespace Autodesk.Civil.DatabaseServices
         ProfileLine,
         ProfileSagCurve,
         ProfileCrestCurve,
-        ProfileGradeBreak,
-        ProfileStationMajorLabelStyle,
-        ProfileStationMinorLabelStyle,
-        ProfileGeometryPointLabelStyle,
-        ProfileLineLabelStyle,
-        ProfileSagCurveLabelStyle,
-        ProfileCrestCurveLabelStyle,
-        ProfilePVILabelStyle
+        ProfileGradeBreak
     }
 
     public enum ProfileType

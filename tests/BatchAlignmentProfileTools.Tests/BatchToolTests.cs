@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using BatchAlignmentProfileTools.ViewModels;
@@ -64,6 +65,7 @@ namespace BatchAlignmentProfileTools.Tests
             var vm = new BatchProfileViewsViewModel(() => { }, () => { }) { IsGridPlacement = true, SpacingX = "10" };
             Assert.Equal(1, vm.SelectedAlignmentsCount);
             Assert.Equal(1, vm.SampledSurfacesCount);
+            vm.Surfaces.Single().SelectedLabelSet = "Standard";
 
             d.Answer("0,500");
             vm.DrawProfilesCommand.Execute(null);
@@ -74,6 +76,9 @@ namespace BatchAlignmentProfileTools.Tests
             Assert.Equal("EG - Main Road", profile.Name);
             Assert.Equal(100, profile.ElevationAt(25), 6);
             Assert.Equal(profile.ObjectId, view.Bands.GetBottomBandItems().Single().Profile1Id);
+            var labelGroups = ProfileLabelGroup.GetAvailableLabelGroupIds(RXObject.GetClass(typeof(ProfileLabelGroup)), profile.ObjectId, view.ObjectId, false)
+                .Cast<ObjectId>().Select(id => d.Open<ProfileLabelGroup>(id).GetType());
+            Assert.Equal(new[] { typeof(ProfilePVILabelGroup), typeof(ProfileStationLabelGroup) }, labelGroups.OrderBy(t => t.Name));
             Assert.Contains("1 Profile View(s) created, 0 skipped. 1 surface profile(s) added, 0 skipped.", d.Output);
         }
 

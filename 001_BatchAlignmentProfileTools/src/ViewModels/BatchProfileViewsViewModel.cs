@@ -1007,27 +1007,27 @@ namespace BatchAlignmentProfileTools.ViewModels
                 {
                     switch (ls.LabelStyleType)
                     {
-                        case LabelStyleType.ProfileStationMajorLabelStyle:
+                        case LabelStyleType.ProfileMajorStation:
                             // When the increment is 0 or less, major station labels fall back to
                             // 20 and minor ones to 10.
                             newGroupId = ProfileStationLabelGroup.CreateMajor(profileViewId, profileId, ls.LabelStyleId, tempIncrement > 0 ? tempIncrement : 20.0);
                             break;
-                        case LabelStyleType.ProfileStationMinorLabelStyle:
+                        case LabelStyleType.ProfileMinorStation:
                             newGroupId = ProfileStationLabelGroup.Create(profileViewId, profileId, ls.LabelStyleId, tempIncrement > 0 ? tempIncrement : 10.0);
                             break;
-                        case LabelStyleType.ProfileGeometryPointLabelStyle:
+                        case LabelStyleType.ProfileHorizontalGeometryPoint:
                             newGroupId = ProfileHorizontalGeometryPointLabelGroup.Create(profileViewId, profileId, ls.LabelStyleId);
                             break;
-                        case LabelStyleType.ProfileLineLabelStyle:
+                        case LabelStyleType.ProfileLine:
                             newGroupId = ProfileLineLabelGroup.Create(profileViewId, profileId, ls.LabelStyleId);
                             break;
-                        case LabelStyleType.ProfileSagCurveLabelStyle:
+                        case LabelStyleType.ProfileSagCurve:
                             newGroupId = ProfileSagCurveLabelGroup.Create(profileViewId, profileId, ls.LabelStyleId);
                             break;
-                        case LabelStyleType.ProfileCrestCurveLabelStyle:
+                        case LabelStyleType.ProfileCrestCurve:
                             newGroupId = ProfileCrestCurveLabelGroup.Create(profileViewId, profileId, ls.LabelStyleId);
                             break;
-                        case LabelStyleType.ProfilePVILabelStyle:
+                        case LabelStyleType.ProfileGradeBreak:
                             newGroupId = ProfilePVILabelGroup.Create(profileViewId, profileId, ls.LabelStyleId);
                             break;
                     }

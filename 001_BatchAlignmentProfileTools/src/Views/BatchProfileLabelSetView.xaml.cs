@@ -296,7 +296,7 @@ namespace BatchAlignmentProfileTools.Views
                     }
                     else if (typeStr.Contains("Major") || typeStr == "ProfileStationLabelGroup")
                     {
-                        targetGroupId = ProfileStationLabelGroup.Create(pvId, profileId, labelStyleId, increment > 0 ? increment : 20.0);
+                        targetGroupId = ProfileStationLabelGroup.CreateMajor(pvId, profileId, labelStyleId, increment > 0 ? increment : 20.0);
                     }
                     else if (typeStr.Contains("HorizontalGeometry"))
                     {
@@ -314,7 +314,7 @@ namespace BatchAlignmentProfileTools.Views
                     {
                         targetGroupId = ProfileCrestCurveLabelGroup.Create(pvId, profileId, labelStyleId);
                     }
-                    else if (typeStr.Contains("PVI"))
+                    else if (typeStr.Contains("GradeBreak"))
                     {
                         targetGroupId = ProfilePVILabelGroup.Create(pvId, profileId, labelStyleId);
                     }
