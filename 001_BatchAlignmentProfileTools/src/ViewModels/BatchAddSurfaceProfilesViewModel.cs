@@ -122,7 +122,7 @@ namespace BatchAlignmentProfileTools.ViewModels
         //  Command guards
         // ─────────────────────────────────────────────────────────────────────────
         private bool CanAddProfiles()
-            => _selectedProfileViewIds.Length > 0
+            => SelectedProfileViewCount > 0
                && Surfaces.Any(s => s.IsSampled);
 
         // ─────────────────────────────────────────────────────────────────────────

@@ -76,7 +76,10 @@ namespace Civil3DSlicer.Client.Services
             {
                 var view = (Entity)tr.GetObject(Civil3DReaderService.IdOf(doc.Database, viewHandle), OpenMode.ForRead);
                 foreach (var tagged in FindTagged(tr, doc.Database, kind, ifcPath, viewHandle))
+                {
+                    tagged.Entity.UpgradeOpen();
                     tagged.Entity.Erase();
+                }
 
                 EnsureSymbol<LayerTable>(tr, doc.Database.LayerTableId, layer, () => new LayerTableRecord { Name = layer });
                 EnsureSymbol<RegAppTable>(tr, doc.Database.RegAppTableId, RegAppName, () => new RegAppTableRecord { Name = RegAppName });
@@ -112,7 +115,10 @@ namespace Civil3DSlicer.Client.Services
             {
                 var tagged = FindTagged(tr, doc.Database, kind, ifcPath, viewHandle);
                 foreach (var t in tagged)
+                {
+                    t.Entity.UpgradeOpen();
                     t.Entity.Erase();
+                }
                 tr.Commit();
                 return tagged.Count;
             }
@@ -125,7 +131,7 @@ namespace Civil3DSlicer.Client.Services
             var modelSpace = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
             foreach (ObjectId id in modelSpace)
             {
-                var entity = (Entity)tr.GetObject(id, OpenMode.ForWrite);
+                var entity = (Entity)tr.GetObject(id, OpenMode.ForRead);
                 TypedValue[] tag = entity.XData?.AsArray();
                 if (tag == null || tag.Length < 4 || !Equals(tag[0].Value, RegAppName))
                     continue;
