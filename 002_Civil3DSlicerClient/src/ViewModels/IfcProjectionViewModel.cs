@@ -386,8 +386,11 @@ namespace Civil3DSlicer.Client.ViewModels
                 if (missing.Count > 0)
                 {
                     // Grid may be empty or stale (e.g. user deleted a section view after loading).
-                    // Refresh once and retry before reporting.
+                    // Refresh once, tick again the rows ticked before, and retry before reporting.
+                    var ticked = _sectionRows.Where(r => r.IsChecked).Select(r => r.SectionViewHandle).ToList();
                     ExecuteLoadGroups();
+                    foreach (var row in _sectionRows.Where(r => ticked.Contains(r.SectionViewHandle)))
+                        row.IsChecked = true;
                     missing = ApplyPickedHandles(handles);
                 }
 
