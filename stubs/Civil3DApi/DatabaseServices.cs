@@ -166,9 +166,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public DBObject GetObject(ObjectId id, OpenMode mode)
         {
-            return id.Database?.Find(id)
+            DBObject obj = id.Database?.Find(id)
                 ?? throw new InvalidOperationException("eInvalidObjectId: no object with handle " + id.Handle + ".");
+            if (mode == OpenMode.ForWrite)
+                obj.CheckWritable();
+            return obj;
         }
+
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode);
 
         public void AddNewlyCreatedDBObject(DBObject obj, bool add)
         {
@@ -200,7 +205,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Erase() => IsErased = true;
 
-        public void UpgradeOpen()
+        /// <summary>Erases, or with false brings an erased object back.</summary>
+        public void Erase(bool erasing) => IsErased = erasing;
+
+        public void UpgradeOpen() => CheckWritable();
+
+        /// <summary>Throws when the object may not be opened for write.</summary>
+        internal virtual void CheckWritable()
         {
         }
 
@@ -233,6 +244,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int ColorIndex { get; set; } = 256;
         public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
         public virtual Extents3d GeometricExtents => new Extents3d(Point3d.Origin, Point3d.Origin);
+
+        /// <summary>An entity on a locked layer cannot be opened for write.</summary>
+        internal override void CheckWritable()
+        {
+            var layers = (LayerTable)Database.Find(Database.LayerTableId);
+            if (layers.Has(Layer) && ((LayerTableRecord)Database.Find(layers[Layer])).IsLocked)
+                throw new InvalidOperationException("eOnLockedLayer");
+        }
     }
 
     public abstract class Curve : Entity
@@ -427,6 +446,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class LayerTableRecord : SymbolTableRecord
     {
+        public bool IsLocked { get; set; }
     }
 
     public class RegAppTableRecord : SymbolTableRecord

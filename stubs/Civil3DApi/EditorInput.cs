@@ -66,20 +66,13 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public class PromptDoubleOptions : PromptOptions
     {
-        private double? _defaultValue;
-
         public PromptDoubleOptions(string message) : base(message)
         {
         }
 
-        /// <summary>The value an empty answer gives.</summary>
-        public double DefaultValue
-        {
-            get => _defaultValue ?? 0.0;
-            set => _defaultValue = value;
-        }
-
-        internal bool HasDefault => _defaultValue.HasValue;
+        /// <summary>The value an empty answer gives, when UseDefaultValue is set.</summary>
+        public double DefaultValue { get; set; }
+        public bool UseDefaultValue { get; set; }
     }
 
     public class PromptKeywordOptions : PromptOptions
@@ -307,7 +300,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 if (line == null)
                     return new PromptDoubleResult(PromptStatus.Cancel);
                 if (line.Length == 0)
-                    return options.HasDefault
+                    return options.UseDefaultValue
                         ? new PromptDoubleResult(PromptStatus.OK, options.DefaultValue)
                         : new PromptDoubleResult(PromptStatus.None);
                 if (TryParseNumber(line, out double value))

@@ -11,7 +11,7 @@ namespace BatchAlignmentProfileTools.Tests
     public class SampleLineCommandTests
     {
         [Fact]
-        public void TypedDistance_MovesForwardOrBackward_AndSkipsALineThatWouldLeaveTheAlignment()
+        public void TypedOrDefaultDistance_MovesForwardOrBackward_AndSkipsLinesOffTheAlignmentOrOnALockedLayer()
         {
             var d = new TestDrawing();
             ObjectId nearEnd = d.AddSampleLine("SL-48", 48, new Point3d(60, -100, 0));
@@ -30,6 +30,22 @@ namespace BatchAlignmentProfileTools.Tests
             SampleForwardService.MoveSampleLinesForward();
 
             Assert.Equal(8.5, d.Open<SampleLine>(d.SampleLine11).Station, 6);
+
+            // Enter takes the last distance, 7.5, as the default.
+            d.Answer("", HandleOf(d.SampleLine11), "Forward");
+            SampleForwardService.MoveSampleLinesForward();
+
+            Assert.Equal(16, d.Open<SampleLine>(d.SampleLine11).Station, 6);
+
+            // A line on a locked layer is skipped; the others still move.
+            d.Open<LayerTable>(d.Db.LayerTableId).Add(new LayerTableRecord { Name = "Locked", IsLocked = true });
+            d.Open<SampleLine>(d.SampleLine20).Layer = "Locked";
+            d.Answer("1", $"{HandleOf(d.SampleLine11)} {HandleOf(d.SampleLine20)}", "Forward");
+            SampleForwardService.MoveSampleLinesForward();
+
+            Assert.Equal(17, d.Open<SampleLine>(d.SampleLine11).Station, 6);
+            Assert.Equal(25.25, d.Open<SampleLine>(d.SampleLine20).Station, 6);
+            Assert.Contains("Successfully moved 1 Sample Line(s). Skipped 1 item(s).", d.Output);
         }
 
         [Fact]

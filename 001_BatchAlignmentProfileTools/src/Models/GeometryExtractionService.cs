@@ -82,6 +82,7 @@ namespace BatchAlignmentProfileTools.Models
 
         public static Polyline ExtractFromProfile(Transaction tr, Profile prof, ProfileView pv, double startSta, double endSta, double step, double elevationOffset = 0.0)
         {
+            Polyline poly = null;
             try
             {
                 // The requested range is clamped to the profile; an empty or inverted result
@@ -95,7 +96,7 @@ namespace BatchAlignmentProfileTools.Models
                 // ellipses in the view, so they are sampled instead.
                 bool isVisuallyHorizontal = Math.Abs((pvStyle != null ? pvStyle.GraphStyle.VerticalExaggeration : 1.0) - 1.0) < 0.001;
 
-                Polyline poly = new Polyline();
+                poly = new Polyline();
                 int count = 0;
 
                 void AddVertex(double sta, double extraBulge)
@@ -195,6 +196,7 @@ namespace BatchAlignmentProfileTools.Models
             }
             catch (Exception ex)
             {
+                poly?.Dispose();
                 // Any failure is logged and reported to the caller as null.
                 System.Console.WriteLine($"[GeometryExtractionService] ExtractFromProfile failed: {ex.Message}");
                 return null;
@@ -303,9 +305,10 @@ namespace BatchAlignmentProfileTools.Models
 
         public static Polyline ExtractFromSection(Transaction tr, Section sec, SectionView secView, double startOff, double endOff, double step, double elevationOffset = 0.0)
         {
+            Polyline poly = null;
             try
             {
-                Polyline poly = new Polyline();
+                poly = new Polyline();
                 int count = 0;
 
                 void AddVertex(double off, double elev)
@@ -369,6 +372,7 @@ namespace BatchAlignmentProfileTools.Models
             }
             catch (Exception ex)
             {
+                poly?.Dispose();
                 System.Console.WriteLine($"[GeometryExtractionService] ExtractFromSection failed: {ex.Message}");
                 return null;
             }

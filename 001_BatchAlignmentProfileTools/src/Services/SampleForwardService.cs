@@ -36,6 +36,7 @@ namespace BatchAlignmentProfileTools.Services
             pdo.Keywords.Add("Measure");
             pdo.AppendKeywordsToMessage = true;
             pdo.DefaultValue = _defaultMeasureDistance;
+            pdo.UseDefaultValue = true;
 
             PromptDoubleResult pdr = ed.GetDouble(pdo);
             double distance = 0.0;
@@ -107,14 +108,14 @@ namespace BatchAlignmentProfileTools.Services
             int skipped = 0;
 
             // Locking is needed because the command writes to the database; each line is opened
-            // for write inside one transaction.
+            // inside one transaction and upgraded to write within the per-line try.
             using (doc.LockDocument())
             {
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     foreach (ObjectId id in psr.Value.GetObjectIds())
                     {
-                        SampleLine sl = tr.GetObject(id, OpenMode.ForWrite) as SampleLine;
+                        SampleLine sl = tr.GetObject(id, OpenMode.ForRead) as SampleLine;
                         if (sl == null) continue;
 
                         // A failure on one line is counted as skipped and the loop goes on; the
@@ -145,6 +146,7 @@ namespace BatchAlignmentProfileTools.Services
                                 }
 
                                 // Update the sample line station
+                                sl.UpgradeOpen();
                                 sl.Station = targetStation;
                                 processed++;
                             }

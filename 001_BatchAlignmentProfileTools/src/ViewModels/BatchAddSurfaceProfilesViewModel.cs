@@ -415,6 +415,10 @@ namespace BatchAlignmentProfileTools.ViewModels
                                     }
                                 }
 
+                                // A replaced profile whose successor could not be created is restored.
+                                if (!created && !existingProfileId.IsNull)
+                                    (tr.GetObject(existingProfileId, OpenMode.ForWrite, true) as Profile)?.Erase(false);
+
                                 // Counted as added only after creation succeeds. Label failures
                                 // inside ApplyLabelSet do not affect this count.
                                 if (created && !profileId.IsNull)

@@ -240,7 +240,7 @@ namespace BatchAlignmentProfileTools.ViewModels
             }
             catch (System.Exception ex)
             {
-                Console.WriteLine($"[BatchExtractViewModel] ExecuteExtract failed: {ex.Message}");
+                doc.Editor.WriteMessage($"\n[BatchExtractViewModel] ExecuteExtract failed: {ex.Message}");
             }
             finally
             {

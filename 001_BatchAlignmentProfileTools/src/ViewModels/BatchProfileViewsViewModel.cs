@@ -477,6 +477,10 @@ namespace BatchAlignmentProfileTools.ViewModels
                                         }
                                     }
 
+                                    // A replaced profile whose successor could not be created is restored.
+                                    if (!surfaceProfileCreated && !existingProfileId.IsNull)
+                                        (tr.GetObject(existingProfileId, OpenMode.ForWrite, true) as Autodesk.Civil.DatabaseServices.Profile)?.Erase(false);
+
                                     if (surfaceProfileCreated && !createdSurfaceProfileId.IsNull)
                                     {
                                         var surfKey = surface.Name ?? "Unknown";
@@ -1057,7 +1061,7 @@ namespace BatchAlignmentProfileTools.ViewModels
                                     // the template end up selected.
                                     group.UnSelectAll();
                                     foreach (var kvp in labeled)
-                                        group[kvp.Key].Selected = true;
+                                        group[kvp.Key].Selected = kvp.Value;
                                     geoGroup.SetGeometryPointsOptions(group);
                                 }
                                 catch (Exception) { }

@@ -124,17 +124,19 @@ namespace BatchAlignmentProfileTools.Views
             Brush originalBg = CopyEmailBtn.Background;
             Brush originalFg = CopyEmailBtn.Foreground;
 
+            CopyEmailBtn.IsHitTestVisible = false;
             CopyEmailBtn.Content = "Email Copied! ✔️";
             CopyEmailBtn.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#4AF626"));
             CopyEmailBtn.Foreground = Brushes.Black;
 
-            // Awaiting keeps the UI responsive; a second click during the delay saves the
-            // confirmation text as "original" and restores that.
+            // Awaiting keeps the UI responsive; the button takes no clicks during the delay, so
+            // the confirmation is never saved as the original.
             await System.Threading.Tasks.Task.Delay(2000);
 
             CopyEmailBtn.Content = originalText;
             CopyEmailBtn.Background = originalBg;
             CopyEmailBtn.Foreground = originalFg;
+            CopyEmailBtn.IsHitTestVisible = true;
         }
 
 

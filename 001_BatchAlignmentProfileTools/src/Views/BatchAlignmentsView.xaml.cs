@@ -35,9 +35,8 @@ namespace BatchAlignmentProfileTools.Views
             var textBox = sender as TextBox;
             if (textBox == null) return;
             
-            // The candidate text is built at the caret; text that is selected and would be
-            // replaced is not removed first.
-            string newText = textBox.Text.Insert(textBox.CaretIndex, e.Text);
+            // The candidate text is built at the caret, with any selected text replaced.
+            string newText = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength).Insert(textBox.SelectionStart, e.Text);
             // Needs at least one leading digit, so ".5" is refused while "3," and "3.25" pass; the
             // comma lets users type a comma decimal separator.
             var regex = new Regex(@"^[0-9]+([.,][0-9]*)?$");

@@ -28,7 +28,7 @@ namespace BatchAlignmentProfileTools.Views
             if (box == null) return;
 
             // Reconstruct the new text
-            string newText = box.Text.Insert(box.CaretIndex, e.Text);
+            string newText = box.Text.Remove(box.SelectionStart, box.SelectionLength).Insert(box.SelectionStart, e.Text);
 
             // Allow empty string, integers, or one decimal point
             e.Handled = !System.Text.RegularExpressions.Regex.IsMatch(newText, @"^[0-9]*[.,]?[0-9]*$");

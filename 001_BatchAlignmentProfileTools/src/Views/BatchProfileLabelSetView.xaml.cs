@@ -346,7 +346,7 @@ namespace BatchAlignmentProfileTools.Views
                                     hgPoints.UnSelectAll();
                                     foreach (var kvp in sourcePoints)
                                     {
-                                        hgPoints[kvp.Key].Selected = true;
+                                        hgPoints[kvp.Key].Selected = kvp.Value;
                                     }
                                     hgLabelGrp.SetGeometryPointsOptions(hgPoints);
                                 }

@@ -47,7 +47,7 @@ namespace BatchAlignmentProfileTools.Views
 
             // Tests the text as it would read after the insert, so "1." passes while "." or
             // "1.2.3" is rejected. Either "." or "," is accepted as the decimal mark.
-            var newText = tb.Text.Insert(tb.CaretIndex, e.Text);
+            var newText = tb.Text.Remove(tb.SelectionStart, tb.SelectionLength).Insert(tb.SelectionStart, e.Text);
             var regex = new Regex(@"^[0-9]+([.,][0-9]*)?$");
             e.Handled = !regex.IsMatch(newText);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Input;
 using System.Text.RegularExpressions;
@@ -40,7 +41,7 @@ namespace BatchAlignmentProfileTools.Views
             // Checks the text as it would be after this keystroke, so "-1." passes as a partial
             // number while "1.2.3" or a second minus is refused. Pasted text does not raise this
             // event and is caught by ValidateInputs instead.
-            string proposedText = txt.Text.Insert(txt.CaretIndex, e.Text);
+            string proposedText = txt.Text.Remove(txt.SelectionStart, txt.SelectionLength).Insert(txt.SelectionStart, e.Text);
             Regex regex = new Regex(@"^-?\d*\.?\d*$");
             e.Handled = !regex.IsMatch(proposedText);
         }
@@ -49,7 +50,7 @@ namespace BatchAlignmentProfileTools.Views
         {
             System.Windows.Controls.TextBox txt = sender as System.Windows.Controls.TextBox;
             if (txt == null) return;
-            string proposedText = txt.Text.Insert(txt.CaretIndex, e.Text);
+            string proposedText = txt.Text.Remove(txt.SelectionStart, txt.SelectionLength).Insert(txt.SelectionStart, e.Text);
             // No leading minus here, because the view height has to be positive.
             Regex regex = new Regex(@"^\d*\.?\d*$");
             e.Handled = !regex.IsMatch(proposedText);
@@ -71,7 +72,7 @@ namespace BatchAlignmentProfileTools.Views
             var errorBrush = (System.Windows.Media.Brush)converter.ConvertFromString("#EF5350");
 
             // Validate primary input
-            bool isValidVal = double.TryParse(TxtValue.Text, out double valA) && TxtValue.Text != "-" && TxtValue.Text != ".";
+            bool isValidVal = double.TryParse(TxtValue.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double valA) && TxtValue.Text != "-" && TxtValue.Text != ".";
             if (!isValidVal || string.IsNullOrWhiteSpace(TxtValue.Text))
                 TxtValue.BorderBrush = errorBrush;
             else
@@ -84,7 +85,7 @@ namespace BatchAlignmentProfileTools.Views
             if (PanelHeight.Visibility == Visibility.Visible)
             {
                 // A zero height is refused, since it would give an empty elevation range.
-                isValidHeight = double.TryParse(TxtHeight.Text, out double valH) && valH > 0 && TxtHeight.Text != ".";
+                isValidHeight = double.TryParse(TxtHeight.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double valH) && valH > 0 && TxtHeight.Text != ".";
                 if (!isValidHeight || string.IsNullOrWhiteSpace(TxtHeight.Text))
                     TxtHeight.BorderBrush = errorBrush;
                 else
@@ -100,14 +101,14 @@ namespace BatchAlignmentProfileTools.Views
         /// </summary>
         private void BtnApply_Click(object sender, RoutedEventArgs e)
         {
-            if (!double.TryParse(TxtValue.Text, out double val))
+            if (!double.TryParse(TxtValue.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
                 return;
 
             // Stays 0 in modes that never read it.
             double height = 0;
             if (PanelHeight.Visibility == Visibility.Visible)
             {
-                if (!double.TryParse(TxtHeight.Text, out height))
+                if (!double.TryParse(TxtHeight.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out height))
                     return;
             }
 
@@ -156,13 +157,14 @@ namespace BatchAlignmentProfileTools.Views
                     // single transaction that is committed at the end.
                     foreach (ObjectId id in svIds)
                     {
-                        object obj = tr.GetObject(id, OpenMode.ForWrite);
+                        object obj = tr.GetObject(id, OpenMode.ForRead);
                         SectionView sv = obj as SectionView;
                         if (sv != null)
                         {
                             try
                             {
                                 // Disable automatic elevation to explicitly accept our calculated boundaries
+                                sv.UpgradeOpen();
                                 sv.IsElevationRangeAutomatic = false;
 
                                 // Span is taken before any change. Example: for the range 100..120
@@ -209,10 +211,10 @@ namespace BatchAlignmentProfileTools.Views
                                     }
                                 }
 
-                                // When the new bottom lies above the current top, the top is
-                                // raised first so the range never has min above max in between.
+                                // When the new bottom lies at or above the current top, the top is
+                                // raised first so the range never has min at or above max in between.
                                 // Otherwise the bottom is set first, which covers moves downward.
-                                if (newMin > sv.ElevationMax)
+                                if (newMin >= sv.ElevationMax)
                                 {
                                     sv.ElevationMax = newMax;
                                     sv.ElevationMin = newMin;
