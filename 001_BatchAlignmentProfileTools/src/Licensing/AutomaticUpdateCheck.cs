@@ -29,7 +29,7 @@ namespace BatchAlignmentProfileTools.Licensing
         /// Fire-and-forget on the thread pool, rate-limited by a per-user stamp file.
         /// Never throws and never blocks the caller.
         /// </summary>
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "DA fire-and-forget: plugin startup must never fail on a best-effort update probe")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "fire-and-forget: plugin startup must never fail on a best-effort update probe")]
         public static void Start()
         {
             try
@@ -53,7 +53,7 @@ namespace BatchAlignmentProfileTools.Licensing
             }
         }
 
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "DA fire-and-forget same as Start: a probe fault is silence, never a nag")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "fire-and-forget same as Start: a probe fault is silence, never a nag")]
         private static async Task RunAsync(Dispatcher uiDispatcher)
         {
             try
@@ -77,7 +77,7 @@ namespace BatchAlignmentProfileTools.Licensing
             }
         }
 
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "DA fire-and-forget same as Start: a failing notification is silence")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "fire-and-forget same as Start: a failing notification is silence")]
         private static void ShowUpdateNotification(UpdateInfo info)
         {
             try
@@ -98,7 +98,7 @@ namespace BatchAlignmentProfileTools.Licensing
                 "update_check.stamp");
         }
 
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "DA fire-and-forget same as Start: a read fault just means the check is due")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "fire-and-forget same as Start: a read fault just means the check is due")]
         private static bool IsCheckDue()
         {
             try
@@ -124,7 +124,7 @@ namespace BatchAlignmentProfileTools.Licensing
             }
         }
 
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "DA fire-and-forget: stamp-write fault just re-probes — startup must never fail on a best-effort update probe")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "fire-and-forget: stamp-write fault just re-probes — startup must never fail on a best-effort update probe")]
         private static void WriteStamp()
         {
             try

@@ -14,7 +14,7 @@ namespace BatchAlignmentProfileTools.Licensing
 
         public static string LogPath
         {
-            [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "DA diagnostics never block: path resolution must not fail — fallback to a fixed name")]
+            [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "diagnostics never block: path resolution must not fail — fallback to a fixed name")]
             get
             {
                 try
@@ -29,7 +29,7 @@ namespace BatchAlignmentProfileTools.Licensing
             }
         }
 
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "DA diagnostics never block: every filesystem fault is swallowed to keep entitlement decisions unaffected")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "diagnostics never block: every filesystem fault is swallowed to keep entitlement decisions unaffected")]
         public static void Line(string message)
         {
             try
@@ -45,7 +45,7 @@ namespace BatchAlignmentProfileTools.Licensing
         }
 
         /// <summary>Logs the context followed by the full exception chain (type and message of each level).</summary>
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "DA diagnostics never block: a fault here must not compound")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "diagnostics never block: a fault here must not compound")]
         public static void Chain(string context, System.Exception ex)
         {
             try

@@ -24,7 +24,7 @@ namespace BatchAlignmentProfileTools.Licensing
         /// Command-gate convenience with a guaranteed-safe answer: missing injection or any fault
         /// means NOT entitled.
         /// </summary>
-        [SuppressMessage("Design", "CA1031", Justification = "DA fail-closed: any fault denies")]
+        [SuppressMessage("Design", "CA1031", Justification = "fail-closed: any fault denies")]
         public static bool IsEntitled()
         {
             try

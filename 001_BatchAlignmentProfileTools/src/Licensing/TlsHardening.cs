@@ -18,7 +18,7 @@ namespace BatchAlignmentProfileTools.Licensing
         /// Idempotent, once per process. SystemDefault and any protocol set that already
         /// includes TLS 1.2 are left untouched.
         /// </summary>
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "DA diagnostics never block: any fault keeps the current protocol setting")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "diagnostics never block: any fault keeps the current protocol setting")]
         public static void EnsureModernTlsEnabled(string caller)
         {
             if (_checked)
@@ -51,7 +51,7 @@ namespace BatchAlignmentProfileTools.Licensing
         /// switched the flag — only when the flag is still SystemDefault and the failure is a TLS
         /// handshake failure.
         /// </summary>
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "DA diagnostics never block: a fault while reading the flag reports 'no retry'")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "diagnostics never block: a fault while reading the flag reports 'no retry'")]
         public static bool TryEnableTls12ForRetry(Exception ex, string caller)
         {
             try
@@ -93,7 +93,7 @@ namespace BatchAlignmentProfileTools.Licensing
         }
 
         /// <summary>The live protocol flags for diagnostics; never throws.</summary>
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "DA diagnostics never block")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "diagnostics never block")]
         public static string DescribeCurrentProtocols()
         {
             try
@@ -110,7 +110,7 @@ namespace BatchAlignmentProfileTools.Licensing
         /// Setting <see cref="SecurityProtocolType.Tls13"/> may throw <see cref="NotSupportedException"/>;
         /// fall back to TLS 1.2 alone, preserving whatever protocols the process already had.
         /// </summary>
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "DA: the Tls13 constant may be unsupported; the Tls12-only fallback stands either way")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "the Tls13 constant may be unsupported; the Tls12-only fallback stands either way")]
         private static void OrInModernProtocols(SecurityProtocolType baseline)
         {
             try

@@ -83,7 +83,7 @@ namespace BatchAlignmentProfileTools.Licensing
         /// <summary>Probe the manifest. Every fault path collapses to an <see cref="UpdateInfo"/>
         /// with <see cref="UpdateInfo.CheckSucceeded"/> false — never a throw. A TLS handshake
         /// failure gets one retry after the protocol repair.</summary>
-        [SuppressMessage("Design", "CA1031", Justification = "DA network helpers return versioned outcomes on every fault path — throwing would take a command down")]
+        [SuppressMessage("Design", "CA1031", Justification = "network helpers return versioned outcomes on every fault path — throwing would take a command down")]
         public async Task<UpdateInfo> CheckAsync()
         {
             string currentVersion = GetCurrentVersionString();
@@ -132,7 +132,7 @@ namespace BatchAlignmentProfileTools.Licensing
 
         /// <summary>Manifest {version, download, notes, released, min_supported}; property names
         /// matched case-insensitively. Malformed or version-less manifests yield null.</summary>
-        [SuppressMessage("Design", "CA1031", Justification = "DA network helpers return versioned outcomes on every fault path — throwing would take a command down")]
+        [SuppressMessage("Design", "CA1031", Justification = "network helpers return versioned outcomes on every fault path — throwing would take a command down")]
         private static UpdateInfo? ParseManifest(string? json, string currentVersion)
         {
             if (string.IsNullOrWhiteSpace(json))
