@@ -18,11 +18,11 @@ namespace BatchAlignmentProfileTools
             {
                 // The same provider instance is passed both into the direct-channel provider and
                 // as the second argument to Initialize.
-                var gr = new BatchAlignmentProfileTools.Licensing.ObvaRiaLicenseProvider();
+                var licenseProvider = new BatchAlignmentProfileTools.Licensing.ObvaRiaLicenseProvider();
                 BatchAlignmentProfileTools.Licensing.LicenseServices.Initialize(
                     new BatchAlignmentProfileTools.Licensing.DirectChannelLicenseProvider(
-                        new BatchAlignmentProfileTools.Licensing.AutodeskEntitlementProvider(), gr),
-                    gr);
+                        new BatchAlignmentProfileTools.Licensing.AutodeskEntitlementProvider(), licenseProvider),
+                    licenseProvider);
             }
             catch (System.Exception ex)
             {

@@ -48,7 +48,7 @@ namespace BatchAlignmentProfileTools.Models
         /// Returns a polyline bulge from the midpoint's distance to the chord, with sign from which
         /// side of the chord the midpoint lies on; a chord under 0.001 yields 0.
         /// </summary>
-        private static double CalculateSagitta(Point2d p1, Point2d pMid, Point2d p2)
+        private static double CalculateBulge(Point2d p1, Point2d pMid, Point2d p2)
         {
             // Distance of midpoint p1-p2 to pMid
             double chordLen = p1.GetDistanceTo(p2);
@@ -71,8 +71,7 @@ namespace BatchAlignmentProfileTools.Models
             // For AutoCAD Polylines, positive bulge = Left turn.
             if (crossProd > 0) bulge = -bulge;
 
-            // The bulge is 2·h/c, which is exact only for small arcs; a true bulge is tan(θ/4) =
-            // 2h/c.
+            // The bulge is 2·h/c, the same as tan(θ/4) for a true arc.
             return bulge;
         }
 
@@ -94,7 +93,7 @@ namespace BatchAlignmentProfileTools.Models
                 Autodesk.Civil.DatabaseServices.Styles.ProfileViewStyle? pvStyle = tr.GetObject(((Autodesk.Aec.DatabaseServices.Entity)pv).StyleId, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Styles.ProfileViewStyle;
                 // Arcs stay circular only at 1:1 vertical scale; any exaggeration turns them into
                 // ellipses in the view, so they are sampled instead.
-                bool isVisuallyHorizontal = Math.Abs((pvStyle != null ? pvStyle.GraphStyle.VerticalExaggeration : 1.0) - 1.0) < 0.001;
+                bool isTrueScale = Math.Abs((pvStyle != null ? pvStyle.GraphStyle.VerticalExaggeration : 1.0) - 1.0) < 0.001;
 
                 poly = new Polyline();
                 int count = 0;
@@ -149,7 +148,7 @@ namespace BatchAlignmentProfileTools.Models
                             // the final end vertex closes it.
                             AddVertex(s1, 0);
                         }
-                        else if (entity is ProfileCircular && isVisuallyHorizontal)
+                        else if (entity is ProfileCircular && isTrueScale)
                         {
                             // Calculate Bulge for the arc
                             double sMid = (s1 + s2) / 2.0;
@@ -172,7 +171,7 @@ namespace BatchAlignmentProfileTools.Models
                             pv.FindXYAtStationAndElevation(s2, z2, ref x2, ref y2);
                             Point2d p2 = new Point2d(x2, y2);
 
-                            double bulge = CalculateSagitta(p1, pM, p2);
+                            double bulge = CalculateBulge(p1, pM, p2);
                             // The bulge is set on the arc's start vertex, since a polyline bulge
                             // applies to the segment that leaves that vertex.
                             AddVertex(s1, bulge);
@@ -275,7 +274,7 @@ namespace BatchAlignmentProfileTools.Models
                             Point2d pM = GetAlignmentPoint(align, sMid, offset);
                             Point2d p2 = GetAlignmentPoint(align, s2, offset);
 
-                            double bulge = CalculateSagitta(p1, pM, p2);
+                            double bulge = CalculateBulge(p1, pM, p2);
                             // At an offset the arc is still circular, with a different radius, so
                             // three offset points give its bulge.
                             AddVertexAtStation(s1, bulge);
@@ -327,7 +326,7 @@ namespace BatchAlignmentProfileTools.Models
                 var points = sec.SectionPoints;
                 // This flag is false only before the first point, when there is no previous point
                 // to interpolate from.
-                bool first = false;
+                bool hasPrevious = false;
                 double pOff = 0, pElev = 0;
 
                 foreach (SectionPoint sp in points)
@@ -337,7 +336,7 @@ namespace BatchAlignmentProfileTools.Models
                     double off = loc.X; // X is offset
                     double elev = loc.Y; // Y is elevation
 
-                    if (first)
+                    if (hasPrevious)
                     {
                         // Interpolate Start
                         if (pOff < startOff && off >= startOff)
@@ -364,7 +363,7 @@ namespace BatchAlignmentProfileTools.Models
 
                     pOff = off;
                     pElev = elev;
-                    first = true;
+                    hasPrevious = true;
                 }
 
                 if (poly.NumberOfVertices < 2) { poly.Dispose(); return null; }

@@ -40,7 +40,7 @@ namespace BatchAlignmentProfileTools.Services
 
             PromptDoubleResult pdr = ed.GetDouble(pdo);
             double distance = 0.0;
-            bool moveProcess = false;
+            bool hasDistance = false;
 
             // A keyword result carries no number, so the distance must come from the measurement,
             // which may be negative when the end point lies before the start.
@@ -52,18 +52,18 @@ namespace BatchAlignmentProfileTools.Services
                     ed.WriteMessage("\n[Canceled] Measurement aborted.");
                     return;
                 }
-                moveProcess = true;
+                hasDistance = true;
                 ed.WriteMessage($"\n[Measured Distance]: {Math.Abs(distance):F3}");
             }
             else if (pdr.Status == PromptStatus.OK)
             {
                 distance = pdr.Value;
-                moveProcess = true;
+                hasDistance = true;
             }
 
             // Reached on cancel, on Escape and on any status other than a keyword or a number;
             // nothing has been changed yet.
-            if (!moveProcess)
+            if (!hasDistance)
             {
                 return;
             }

@@ -352,16 +352,16 @@ namespace BatchAlignmentProfileTools.ViewModels
 
                                 // Attempt creation — if AutoCAD rejects the name as a duplicate (e.g. three surfaces
                                 // resolving to the same Profile.Name, or the name already exists at the Civil level),
-                                // we now increment the qualified name and retry instead of dropping the profile.
+                                // a counter is appended to the qualified name and the creation is retried.
                                 bool created = false;
-                                int keyCounter = 1;
+                                int suffixCounter = 1;
                                 Autodesk.AutoCAD.DatabaseServices.ObjectId profileId = Autodesk.AutoCAD.DatabaseServices.ObjectId.Null;
                                 string nameToTry = qualifiedName;
 
                                 // The counter starts at 1, so there are at most 99 attempts. If
                                 // every attempt clashes, the loop ends with created false and
                                 // nothing is added or counted as skipped.
-                                while (!created && keyCounter < 100)
+                                while (!created && suffixCounter < 100)
                                 {
                                     try
                                     {
@@ -403,8 +403,8 @@ namespace BatchAlignmentProfileTools.ViewModels
                                             ex.Message.IndexOf("exists", StringComparison.OrdinalIgnoreCase) >= 0)
                                         {
                                             // Append a counter to the name and retry
-                                            nameToTry = $"{qualifiedName} ({keyCounter})";
-                                            keyCounter++;
+                                            nameToTry = $"{qualifiedName} ({suffixCounter})";
+                                            suffixCounter++;
                                         }
                                         else
                                         {

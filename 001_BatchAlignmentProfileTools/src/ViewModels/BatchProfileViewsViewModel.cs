@@ -499,19 +499,19 @@ namespace BatchAlignmentProfileTools.ViewModels
                                     // selected band set in that same order, so index i refers to
                                     // the same band in both lists. Any extra bands keep their
                                     // defaults.
-                                    var bsStyle = profileView.Bands.GetBottomBandItems();
-                                    for (int i = 0; i < bsStyle.Count; i++)
+                                    var bottomBands = profileView.Bands.GetBottomBandItems();
+                                    for (int i = 0; i < bottomBands.Count; i++)
                                     {
                                         if (i >= BandMappings.Count) break;
                                         var mapping = BandMappings[i];
                                         if (mapping.SelectedProfile1Surface != null && createdProfileIds.TryGetValue(mapping.SelectedProfile1Surface, out var p1Id))
-                                        { try { bsStyle[i].Profile1Id = p1Id; } catch { } }
+                                        { try { bottomBands[i].Profile1Id = p1Id; } catch { } }
                                         if (mapping.SelectedProfile2Surface != null && createdProfileIds.TryGetValue(mapping.SelectedProfile2Surface, out var p2Id))
-                                        { try { bsStyle[i].Profile2Id = p2Id; } catch { } }
+                                        { try { bottomBands[i].Profile2Id = p2Id; } catch { } }
                                     }
                                     // The edited list must be written back for the profile
                                     // assignments to take effect.
-                                    try { profileView.Bands.SetBottomBandItems(bsStyle); } catch (Exception) { }
+                                    try { profileView.Bands.SetBottomBandItems(bottomBands); } catch (Exception) { }
                                 }
 
                                 if (IsGridPlacement)
@@ -580,14 +580,14 @@ namespace BatchAlignmentProfileTools.ViewModels
             if (result.Status == PromptStatus.OK)
             {
                 var existing = new HashSet<ObjectId>(Alignments.Select(a => a.Id));
-                using (var tmp = database.TransactionManager.StartTransaction())
+                using (var tr = database.TransactionManager.StartTransaction())
                 {
                     foreach (var id in result.Value.GetObjectIds())
                     {
                         // An alignment already in the list is skipped, so picking it again does
                         // not add a second row.
                         if (!existing.Add(id)) continue;
-                        if (tmp.GetObject(id, OpenMode.ForRead) is Alignment align)
+                        if (tr.GetObject(id, OpenMode.ForRead) is Alignment align)
                         {
                             Alignments.Add(new AlignmentItem
                             {
@@ -598,7 +598,7 @@ namespace BatchAlignmentProfileTools.ViewModels
                             });
                         }
                     }
-                    tmp.Commit();
+                    tr.Commit();
                 }
                 // Newly added alignments start checked, so the counts must be refreshed.
                 UpdateSelectedCounts();
@@ -1055,14 +1055,14 @@ namespace BatchAlignmentProfileTools.ViewModels
                             {
                                 try
                                 {
-                                    var group = geoGroup.GetGeometryPointsOptions();
+                                    var pointOptions = geoGroup.GetGeometryPointsOptions();
                                     var labeled = ls.GetLabeledAlignmentGeometryPoints();
                                     // Everything is cleared first, so only the points labelled in
                                     // the template end up selected.
-                                    group.UnSelectAll();
+                                    pointOptions.UnSelectAll();
                                     foreach (var kvp in labeled)
-                                        group[kvp.Key].Selected = kvp.Value;
-                                    geoGroup.SetGeometryPointsOptions(group);
+                                        pointOptions[kvp.Key].Selected = kvp.Value;
+                                    geoGroup.SetGeometryPointsOptions(pointOptions);
                                 }
                                 catch (Exception) { }
                             }
@@ -1120,8 +1120,8 @@ namespace BatchAlignmentProfileTools.ViewModels
             if (doc == null) return;
 
             // This lists every surface in the list, not only the ones checked for sampling.
-            var sampledNames = Surfaces.Select(s => s.Name).ToList();
-            var knownNames   = new HashSet<string>(sampledNames, StringComparer.OrdinalIgnoreCase);
+            var surfaceNames = Surfaces.Select(s => s.Name).ToList();
+            var knownNames   = new HashSet<string>(surfaceNames, StringComparer.OrdinalIgnoreCase);
 
             try
             {
@@ -1155,8 +1155,8 @@ namespace BatchAlignmentProfileTools.ViewModels
                             // The defaults are the first surface for profile 1 and the second for
                             // profile 2. With a single surface, it fills both slots. With no
                             // surfaces, both are null.
-                            string defP1 = sampledNames.Count > 0 ? sampledNames[0] : null;
-                            string defP2 = sampledNames.Count > 1 ? sampledNames[1] : (sampledNames.Count > 0 ? sampledNames[0] : null);
+                            string defP1 = surfaceNames.Count > 0 ? surfaceNames[0] : null;
+                            string defP2 = surfaceNames.Count > 1 ? surfaceNames[1] : (surfaceNames.Count > 0 ? surfaceNames[0] : null);
 
                             if (cachedSelections.TryGetValue(bandName, out var prev))
                             {
@@ -1171,7 +1171,7 @@ namespace BatchAlignmentProfileTools.ViewModels
                                 SelectedProfile1Surface = defP1,
                                 SelectedProfile2Surface = defP2,
                             };
-                            foreach (var sn in sampledNames) mapping.AvailableSurfaces.Add(sn);
+                            foreach (var sn in surfaceNames) mapping.AvailableSurfaces.Add(sn);
                             BandMappings.Add(mapping);
                         }
                     }

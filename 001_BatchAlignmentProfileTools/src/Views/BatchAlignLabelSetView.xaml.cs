@@ -64,7 +64,7 @@ namespace BatchAlignmentProfileTools.Views
                         {
                             var item = style[i];
                             string type = "Unknown";
-                            string stylName = "Unknown";
+                            string styleName = "Unknown";
                             string increment = "-";
                             
                             if (item != null)
@@ -82,8 +82,8 @@ namespace BatchAlignmentProfileTools.Views
                                     var lsId = item.LabelStyleId;
                                     if (!lsId.IsNull)
                                     {
-                                        var lastyle = tr.GetObject(lsId, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Styles.LabelStyle;
-                                        if (lastyle != null) stylName = lastyle.Name; 
+                                        var labelStyle = tr.GetObject(lsId, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Styles.LabelStyle;
+                                        if (labelStyle != null) styleName = labelStyle.Name; 
                                     }
                                 } 
                                 catch {}
@@ -103,7 +103,7 @@ namespace BatchAlignmentProfileTools.Views
                                 catch {}
                             }
                             
-                            preview.Add(new LabelSetItemPreview { Type = type, Style = stylName, Increment = increment });
+                            preview.Add(new LabelSetItemPreview { Type = type, Style = styleName, Increment = increment });
                         }
                     }
                     // Only read access is used here; committing just ends the transaction.
