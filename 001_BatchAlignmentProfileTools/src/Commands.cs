@@ -25,9 +25,6 @@ namespace BatchAlignmentProfileTools
         [CommandMethod("BatchAlignments")]
         public void ShowBatchAlignments()
         {
-            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-            var ed = doc?.Editor;
-
             // Licence required: abort before any palette code runs.
             if (!BatchAlignmentProfileTools.Licensing.LicenseGuard.EnsureEntitled())
                 return;
@@ -57,9 +54,6 @@ namespace BatchAlignmentProfileTools
         [CommandMethod("BatchProfileViews")]
         public void BatchProfileViews()
         {
-            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-            var ed = doc?.Editor;
-
             // Licence required: abort before any palette code runs.
             if (!BatchAlignmentProfileTools.Licensing.LicenseGuard.EnsureEntitled())
                 return;
@@ -84,9 +78,6 @@ namespace BatchAlignmentProfileTools
         [CommandMethod("BatchAddSurfaceProfiles")]
         public void BatchAddSurfaceProfiles()
         {
-            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-            var ed = doc?.Editor;
-
             // Licence required: abort before any palette code runs.
             if (!BatchAlignmentProfileTools.Licensing.LicenseGuard.EnsureEntitled())
                 return;
@@ -112,9 +103,6 @@ namespace BatchAlignmentProfileTools
         [CommandMethod("BatchExtractPolyline")]
         public void ShowBatchExtractPolyline()
         {
-            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-            var ed = doc?.Editor;
-
             // Licence required: abort before any palette code runs.
             if (!BatchAlignmentProfileTools.Licensing.LicenseGuard.EnsureEntitled())
                 return;
@@ -138,8 +126,6 @@ namespace BatchAlignmentProfileTools
         [CommandMethod("BatchAddAlignLabelSet")]
         public void RunBatchAlignLabelSet()
         {
-            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-
             // Licence required: abort before any palette code runs.
             if (!BatchAlignmentProfileTools.Licensing.LicenseGuard.EnsureEntitled())
                 return;
@@ -164,8 +150,6 @@ namespace BatchAlignmentProfileTools
         [CommandMethod("BatchAddProfileLabelSet")]
         public void RunBatchProfileLabelSet()
         {
-            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-
             // Licence required: abort before any palette code runs.
             if (!BatchAlignmentProfileTools.Licensing.LicenseGuard.EnsureEntitled())
                 return;
@@ -186,8 +170,6 @@ namespace BatchAlignmentProfileTools
         [CommandMethod("MoveSampleLinesForward")]
         public void MoveSampleLinesForwardCmd()
         {
-            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-
             // Licence required: abort before any code runs.
             if (!BatchAlignmentProfileTools.Licensing.LicenseGuard.EnsureEntitled())
                 return;
@@ -200,8 +182,6 @@ namespace BatchAlignmentProfileTools
         [CommandMethod("AdjustSectionViewDatum")]
         public void AdjustSectionViewDatumCmd()
         {
-            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-
             // Licence required: abort before any palette code runs.
             if (!BatchAlignmentProfileTools.Licensing.LicenseGuard.EnsureEntitled())
                 return;
@@ -285,7 +265,6 @@ namespace BatchAlignmentProfileTools
         [CommandMethod("ShowBatchAbout")]
         public void ShowBatchAboutCmd()
         {
-            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             // A new About window is built on every call; being modal, it blocks AutoCAD until it
             // is closed.
             var aboutWindow = new AboutWindow();

@@ -579,7 +579,7 @@ namespace BatchAlignmentProfileTools.UI
         private static RibbonButton CreateActionButton(string text, string id, string iconKey, Action onClick)
         {
             ImageSource? icon = GetIcon(iconKey);
-            var button = new RibbonButton
+            return new RibbonButton
             {
                 Id = id,
                 Name = text.Replace("\n", " "),
@@ -592,7 +592,6 @@ namespace BatchAlignmentProfileTools.UI
                 LargeImage = icon,
                 CommandHandler = new RibbonActionCommand(onClick)
             };
-            return button;
         }
 
         /// <summary>

@@ -299,13 +299,12 @@ namespace BatchAlignmentProfileTools.ViewModels
 
         private int RunProfileExtract(Transaction tr, Database db, BlockTableRecord modelSpace, PromptEntityResult pickResult)
         {
-            ObjectId pid = pickResult.ObjectId;
-            Profile prof = (Profile)tr.GetObject(pid, OpenMode.ForRead);
+            Profile prof = (Profile)tr.GetObject(pickResult.ObjectId, OpenMode.ForRead);
 
             ObjectId alignId = prof.AlignmentId;
             Point3d pickPt = pickResult.PickedPoint;
 
-            // 1. Find a ProfileView containing the pick point
+            // Find a ProfileView containing the pick point
             ProfileView pv = null;
             Autodesk.AutoCAD.Runtime.RXClass pvClass = RXObject.GetClass(typeof(ProfileView));
             foreach (ObjectId id in modelSpace)
@@ -393,13 +392,12 @@ namespace BatchAlignmentProfileTools.ViewModels
 
         private int RunSectionExtract(Transaction tr, Database db, BlockTableRecord modelSpace, PromptEntityResult pickResult)
         {
-            ObjectId sid = pickResult.ObjectId;
-            Section section = (Section)tr.GetObject(sid, OpenMode.ForRead);
+            Section section = (Section)tr.GetObject(pickResult.ObjectId, OpenMode.ForRead);
 
             ObjectId sampleLineId = section.SampleLineId;
             Point3d pickPt = pickResult.PickedPoint;
 
-            // 1. Find a SectionView containing the pick point
+            // Find a SectionView containing the pick point
             SectionView sv = null;
             Autodesk.AutoCAD.Runtime.RXClass svClass = RXObject.GetClass(typeof(SectionView));
             foreach (ObjectId id in modelSpace)

@@ -181,10 +181,7 @@ namespace BatchAlignmentProfileTools.Views
             try
             {
                 // Prompt selection
-                TypedValue[] tvs = new TypedValue[] {
-                    new TypedValue((int)DxfCode.Start, "AECC_PROFILE")
-                };
-                var filter = new SelectionFilter(tvs);
+                var filter = new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "AECC_PROFILE") });
                 var opts = new PromptSelectionOptions
                 {
                     MessageForAdding = "\nSelect Profiles to apply '" + selectedSet.Name + "': ",

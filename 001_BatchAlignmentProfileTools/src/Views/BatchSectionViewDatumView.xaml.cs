@@ -72,7 +72,7 @@ namespace BatchAlignmentProfileTools.Views
             var errorBrush = (System.Windows.Media.Brush)converter.ConvertFromString("#EF5350");
 
             // Validate primary input
-            bool isValidVal = double.TryParse(TxtValue.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double valA) && TxtValue.Text != "-" && TxtValue.Text != ".";
+            bool isValidVal = double.TryParse(TxtValue.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out _) && TxtValue.Text != "-" && TxtValue.Text != ".";
             if (!isValidVal || string.IsNullOrWhiteSpace(TxtValue.Text))
                 TxtValue.BorderBrush = errorBrush;
             else
@@ -157,8 +157,7 @@ namespace BatchAlignmentProfileTools.Views
                     // single transaction that is committed at the end.
                     foreach (ObjectId id in svIds)
                     {
-                        object obj = tr.GetObject(id, OpenMode.ForRead);
-                        SectionView sv = obj as SectionView;
+                        SectionView sv = tr.GetObject(id, OpenMode.ForRead) as SectionView;
                         if (sv != null)
                         {
                             try

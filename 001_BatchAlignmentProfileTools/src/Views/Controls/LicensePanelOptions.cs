@@ -19,7 +19,7 @@ namespace BatchAlignmentProfileTools.Views.Controls
         /// <summary>Page opened by the "Buy / Renew" link, if one is configured.</summary>
         public string RenewUrl { get; set; } = string.Empty;
 
-        /// <summary>When false, the "Try for free" button is never shown.</summary>
+        /// <summary>When false, the "Start free trial" button is never shown.</summary>
         public bool TrialEnabled { get; set; } = true;
     }
 }
