@@ -49,7 +49,7 @@ namespace Civil3DSlicer.Client.ViewModels
 
             ProfileViews = new ObservableCollection<AlignmentProfileData>();
 
-            // Group the section-view rows by their parent group for a collapsible TreeView.
+            // Group the section-view rows by their parent group for the grid's collapsible groups.
             var groupedView = new CollectionViewSource { Source = _sectionRows };
             // Grouping is by the row's Group property. Headers therefore come from the
             // SectionGroupHeader objects built during loading.
@@ -71,7 +71,7 @@ namespace Civil3DSlicer.Client.ViewModels
 
         public ObservableCollection<IfcFileData> IfcFiles => SlicerSession.Instance.IfcFiles;
 
-        // Flat rows, grouped by parent group for the collapsible tree UI.
+        // Flat rows, grouped by parent group for the grid's collapsible groups.
         public ICollectionView SectionRowsView { get; }
 
         // Profile views discovered in the drawing (used only in Profile View mode).
@@ -199,8 +199,7 @@ namespace Civil3DSlicer.Client.ViewModels
                     StatusMessage = "Status: Reading Profile Views from active drawing...";
                     ProfileViews.Clear();
 
-                    var list = _readerService.GetProfileViews();
-                    foreach (var pv in list)
+                    foreach (var pv in _readerService.GetProfileViews())
                         ProfileViews.Add(pv);
 
                     StatusMessage = ProfileViews.Count == 0

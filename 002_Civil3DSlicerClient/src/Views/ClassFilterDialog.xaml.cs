@@ -34,8 +34,7 @@ namespace Civil3DSlicer.Client.Views
             // CenterOwner position it.
             try
             {
-                var mainWindow = Application.MainWindow;
-                var hwnd = mainWindow?.Handle ?? System.IntPtr.Zero;
+                var hwnd = Application.MainWindow?.Handle ?? System.IntPtr.Zero;
                 // A zero handle means no usable main window, so no owner is set.
                 if (hwnd != System.IntPtr.Zero)
                     new System.Windows.Interop.WindowInteropHelper(dialog).Owner = hwnd;
